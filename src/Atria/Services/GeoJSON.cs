@@ -15,7 +15,7 @@ namespace Atria.Services
     public class GeoJSON
     {
         private readonly HttpClient _httpClient;
-        private const string GeocodeUrl = "https://geocode.arcgis.com/arcgis/rest/services/World/GeocodeServer/findAddressCandidates";
+        private static readonly string GeocodeUrl = Environment.GetEnvironmentVariable("ATRIA_GEOCODE_URL") ?? "https://geocode.arcgis.com/arcgis/rest/services/World/GeocodeServer/findAddressCandidates";
 
         public GeoJSON()
         {

@@ -10,8 +10,8 @@ namespace Atria.Services
     public class GeocodingService
     {
         private readonly HttpClient _httpClient;
-        private const string GeocodeUrl = "https://geocode.arcgis.com/arcgis/rest/services/World/GeocodeServer/findAddressCandidates";
-        private const string ParcelZoningUrl = "https://gis.nola.gov/arcgis/rest/services/dev/property3/MapServer/identify";
+        private static readonly string GeocodeUrl = Environment.GetEnvironmentVariable("ATRIA_GEOCODE_URL") ?? "https://geocode.arcgis.com/arcgis/rest/services/World/GeocodeServer/findAddressCandidates";
+        private static readonly string ParcelZoningUrl = Environment.GetEnvironmentVariable("ATRIA_PARCEL_ZONING_URL") ?? "https://gis.nola.gov/arcgis/rest/services/dev/property3/MapServer/identify";
 
         public GeocodingService()
         {

@@ -26,7 +26,7 @@ namespace Atria.Services
 
         public async Task<(List<BuildingData> Buildings, List<StreetData> Streets, List<StreetData> Highways)> FetchOSMDataAsync(double lat, double lon, int radius, bool? includeStreets, bool? includeHighways)
         {
-            var overpassUrl = "http://overpass-api.de/api/interpreter";
+            var overpassUrl = Environment.GetEnvironmentVariable("ATRIA_OVERPASS_URL") ?? "http://overpass-api.de/api/interpreter";
             // Street and highway ways are optional; each filter is added only when its flag is
             // true, so a null flag counts as false. The two regexes split roads by the same five
             // types IsHighway tests.

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using Rhino;
 using Rhino.Geometry;
-using Rhino.Input.Custom;
 using Rhino.Commands;
 
 namespace Atria.Services
@@ -18,7 +17,7 @@ namespace Atria.Services
     public class ParcelService
     {
         private readonly HttpClient _httpClient;
-        private const string WMS_URL = "https://gis.nola.gov:443/arcgis/services/LandBase/Parcels/MapServer/WmsServer";
+        private static readonly string WMS_URL = Environment.GetEnvironmentVariable("ATRIA_WMS_URL") ?? "https://gis.nola.gov:443/arcgis/services/LandBase/Parcels/MapServer/WmsServer";
 
         public ParcelService()
         {

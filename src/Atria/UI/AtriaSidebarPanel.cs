@@ -78,7 +78,7 @@ namespace Atria.UI
         private Button _drawFootprintsButton;
         private TextBox _licenseInput;
         private string _licenseKey;
-        private const string GUMROAD_API_URL = "https://api.gumroad.com/v2/licenses/verify";
+        private static readonly string GUMROAD_API_URL = Environment.GetEnvironmentVariable("ATRIA_GUMROAD_URL") ?? "https://api.gumroad.com/v2/licenses/verify";
         private const string PRODUCT_ID = "YOUR_GUMROAD_PRODUCT_ID";
         #endregion
 
@@ -1514,7 +1514,7 @@ var requestBody = new
     var jsonContent = JsonConvert.SerializeObject(requestBody);
     var content = new StringContent(jsonContent, System.Text.Encoding.UTF8, "application/json");
 
-    var response = await _httpClient.PostAsync("https://your-app-id.sid.ai/chat/completions", content);
+    var response = await _httpClient.PostAsync(Environment.GetEnvironmentVariable("ATRIA_CHAT_URL") ?? "https://your-app-id.sid.ai/chat/completions", content);
     string responseString = await response.Content.ReadAsStringAsync();
 
     // The body is read before the status check, but a failed status throws with only the status
