@@ -714,6 +714,7 @@ private string _selectedProjectType;
                         failCount++;
                         continue;
                     }
+                    _buildingIds.Add(footprintId);
 
                     // Extrusion height is never below 19, even when the building data gives 0.
                     double height = Math.Max(building.Height, 19);
@@ -726,7 +727,7 @@ private string _selectedProjectType;
                     }
 
                     if (extrusion.PathTangent.Z < 0) {
-                        extrusion = Extrusion.Create(curve, height, true);
+                        extrusion = Extrusion.Create(curve, -height, true);
                     }
 
                     var extrusionAttributes = new ObjectAttributes
