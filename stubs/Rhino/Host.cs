@@ -76,6 +76,9 @@ namespace RhinoHost
             }
         }
 
+        /// <summary>Runs the action on the UI thread and waits for it.</summary>
+        public void Invoke(Action action) => _ui.Run(action);
+
         /// <summary>Runs one command line on the UI thread, as typed at Rhino's command prompt.</summary>
         public void Execute(string line)
         {
