@@ -15,7 +15,7 @@ namespace RhinoHost
         {
             var create = typeof(DispatchProxy).GetMethod(nameof(DispatchProxy.Create));
             var handlerTypes = typeof(Widget).Assembly.GetExportedTypes()
-                .Where(t => t.IsInterface && !t.IsGenericTypeDefinition && typeof(Widget.IHandler).IsAssignableFrom(t));
+                .Where(t => t.IsInterface && !t.IsGenericTypeDefinition && t.Name == "IHandler");
             foreach (var type in handlerTypes)
             {
                 var factory = create.MakeGenericMethod(type, typeof(HeadlessHandler));

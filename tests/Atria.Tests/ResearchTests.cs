@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+using System.Linq;
+using Atria.UI;
+using Eto.Forms;
+using Xunit;
+
+namespace Atria.Tests
+{
+    public class ResearchTests
+    {
+        [Fact]
+        public void TheLicenceFormWarnsOnAnEmptyKeyAndStoresNoRefusedKey()
+        {
+            Plugin.OpenPanel();
+            Plugin.Run("click Research");
+            Plugin.PrintedAfter(() => Plugin.Run("click Verify License"), "[Warning] License Required: Please enter a license key.");
+
+            Plugin.Run("type ABC-123");
+            Plugin.PrintedAfter(() => Plugin.Run("click Verify License"), "[Error] License Error: Invalid license key. Please try again.");
+            Assert.Equal("", SecureApiKeyManager.GetApiKey("LicenseKey"));
+            Assert.Contains("Label: Enter License Key to Access Research Features", Plugin.Show());
+        }
+
+        [Fact]
+        public void TryPremiumOpensTheSignupPageWithTheSystemOpener()
+        {
+            var bin = Path.Combine(Plugin.ConfigHome, "bin");
+            var opened = Path.Combine(bin, "opened");
+            Directory.CreateDirectory(bin);
+            File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > '{opened}'\n");
+            System.Diagnostics.Process.Start("chmod", $"+x '{bin}/xdg-open'").WaitForExit();
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            try
+            {
+                Plugin.OpenPanel();
+                Plugin.Run("click Research");
+                Plugin.Run("click Try Premium for Free");
+                Plugin.Eventually(() => File.Exists(opened) && File.ReadAllText(opened).Length > 0, "the opener to run");
+                Assert.Equal("https://premium-signup.example/signup", File.ReadAllText(opened).Trim());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+        }
+
+        static void OpenResearchBehindTheLicence(bool pickAddress = true)
+        {
+            Plugin.OpenPanel();
+            if (pickAddress)
+                Plugin.PickAddress(Plugin.Address);
+            Plugin.Unlock();
+            Plugin.Run("click Research");
+        }
+
+        [Fact]
+        public void AskAtriaShowsTheQuestionAndAReplyFromTheParcelData()
+        {
+            OpenResearchBehindTheLicence();
+            Plugin.Run("type What are the setbacks for this parcel?");
+            Plugin.Run("click Ask Atria");
+            Plugin.Eventually(() => Plugin.Show().Contains("Parcel ID: 1-01-01300"), "the reply");
+            var shown = Plugin.Show();
+            Assert.Contains("Label: What are the setbacks for this parcel?", shown);
+            Assert.Contains("**Messages received:** 2", shown);
+            Assert.Contains("TextBox:  [Enter your question here...]", shown);
+        }
+
+        [Fact]
+        public void ALongReplyIsCutWithAButtonThatOpensItWhole()
+        {
+            OpenResearchBehindTheLicence();
+            var question = "Which setbacks apply? " + new string('x', 400) + " END";
+            Plugin.Run("type " + question);
+            Plugin.Run("click Ask Atria");
+            Plugin.Eventually(() => Plugin.Show().Contains("Button: Open Full Response"), "the cut reply");
+            var reply = Plugin.Host.VisibleControls().OfType<Label>().Single(l => l.Text.StartsWith("## Atria")).Text;
+            Assert.Equal(303, reply.Length);
+            Assert.EndsWith("...", reply);
+
+            var dialog = Plugin.PrintedAfter(() => Plugin.Run("click Open Full Response"), "</html>");
+            Assert.Contains("Dialog: Atria Response", dialog);
+            Assert.Contains("x END", dialog);
+        }
+
+        [Fact]
+        public void AskingWithNoAddressOrNoQuestionWarns()
+        {
+            OpenResearchBehindTheLicence(pickAddress: false);
+            Plugin.Run("type hello");
+            Plugin.PrintedAfter(() => Plugin.Run("click Ask Atria"), "[Warning] Address Required: Please select a valid address before submitting.");
+
+            Plugin.Run("Atria");
+            Plugin.Run("click Project");
+            Plugin.PickAddress(Plugin.Address);
+            Plugin.Run("click Research");
+            Plugin.Run("type ");
+            Plugin.PrintedAfter(() => Plugin.Run("click Ask Atria"), "[Warning] Input required: Please input a question or comment.");
+        }
+
+        [Fact]
+        public void GenerateReportOpensTheReplyAsHtml()
+        {
+            OpenResearchBehindTheLicence();
+            Plugin.Run("type Setbacks?");
+            var printed = Plugin.PrintedAfter(() => Plugin.Run("click Generate Report"), "</html>");
+            Assert.Contains("Dialog: Atria Response", printed);
+            Assert.Contains("<h2>Atria&#39;s answer</h2>", printed);
+            Assert.Contains("<strong>Your question:</strong> Setbacks? Present your answer as a report for a stakeholder.", printed);
+        }
+
+        [Fact]
+        public void MarkdownBecomesEncodedHtml()
+        {
+            string html = null;
+            Plugin.Host.Invoke(() =>
+            {
+                var dialog = new AtriaSidebarPanel.ResponseDialog("");
+                html = (string)Plugin.Call(dialog, "ConvertSimpleMarkdownToHtml", string.Join("\n",
+                    "# One", "### Three", "**bold** and *italic* and `code`", "- item",
+                    "[site](https://example.org/a) [bad](javascript:alert(1))", "<script>x</script>"));
+            });
+            Assert.Contains("<h1>One</h1>", html);
+            Assert.Contains("<h3>Three</h3>", html);
+            Assert.Contains("<strong>bold</strong> and <em>italic</em> and <code>code</code>", html);
+            Assert.Contains("<li>item</li>", html);
+            Assert.Contains("<a href=\"https://example.org/a\">site</a> bad", html);
+            Assert.DoesNotContain("javascript:", html);
+            Assert.Contains("&lt;script&gt;x&lt;/script&gt;", html);
+        }
+    }
+}
