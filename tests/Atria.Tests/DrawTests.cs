@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Atria.Tests
 {
+    [Collection("Plugin")]
     public class DrawTests
     {
         static void Draw()

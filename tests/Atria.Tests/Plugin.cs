@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Atria.UI;
 using Rhino;
@@ -13,10 +14,18 @@ using RhinoHost;
 using WebServices;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Atria.Tests
 {
+    /// <summary>Every test class is in this collection, so the plug-in starts before any test runs.</summary>
+    [CollectionDefinition("Plugin")]
+    public class PluginCollection : ICollectionFixture<PluginCollection.Started>
+    {
+        public class Started
+        {
+            public Started() => RuntimeHelpers.RunClassConstructor(typeof(Plugin).TypeHandle);
+        }
+    }
+
     /// <summary>
     /// Starts the web services stand-in and the Rhino host stand-in once, with the plug-in's settings
     /// pointed at them before its classes are first touched, and keeps what the host prints.

@@ -2,6 +2,7 @@ using Xunit;
 
 namespace Atria.Tests
 {
+    [Collection("Plugin")]
     public class ProjectTests
     {
         [Fact]

@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Atria.Tests
 {
+    [Collection("Plugin")]
     public class ResearchTests
     {
         [Fact]
