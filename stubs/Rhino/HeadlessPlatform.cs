@@ -34,8 +34,6 @@ namespace RhinoHost
     /// </summary>
     public class HeadlessHandler : DispatchProxy
     {
-        public Widget Widget => Get("Widget") as Widget;
-
         readonly Dictionary<string, object> _values = new Dictionary<string, object>();
 
         /// <summary>Called for each method call that is not a property or event accessor.</summary>

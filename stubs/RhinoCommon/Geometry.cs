@@ -127,7 +127,6 @@ namespace Rhino.Geometry
 
         public Point3d PointAtStart => Points[0];
         public Point3d PointAtEnd => Points[Points.Count - 1];
-        public int PointCount => Points.Count;
 
         /// <summary>Two or more points and no segment of zero length.</summary>
         public override bool IsValid
@@ -187,7 +186,6 @@ namespace Rhino.Geometry
     public class NurbsCurve : Curve
     {
         internal NurbsCurve(IEnumerable<Point3d> controlPoints) : base(controlPoints) { }
-        public int Degree => 1;
     }
 
     /// <summary>
@@ -199,16 +197,14 @@ namespace Rhino.Geometry
         readonly List<Point3d> _profile;
         readonly double _height;
 
-        Extrusion(IReadOnlyList<Point3d> profile, double height, Vector3d pathTangent, bool capped)
+        Extrusion(IReadOnlyList<Point3d> profile, double height, Vector3d pathTangent)
         {
             _profile = profile.ToList();
             _height = height;
             PathTangent = pathTangent;
-            IsCapped = capped;
         }
 
         public Vector3d PathTangent { get; }
-        public bool IsCapped { get; }
 
         /// <summary>
         /// A positive height puts the bottom on the profile's plane and the top height along its
@@ -222,13 +218,13 @@ namespace Rhino.Geometry
             if (area2 == 0)
                 return null;
             var normal = new Vector3d(0, 0, area2 > 0 ? 1 : -1);
-            return new Extrusion(planarCurve.Vertices, height, normal, cap);
+            return new Extrusion(planarCurve.Vertices, height, normal);
         }
 
         public Brep ToBrep()
         {
             var top = new Vector3d(0, 0, PathTangent.Z * _height);
-            return new Brep(_profile.Concat(_profile.Select(p => p + top)), IsCapped);
+            return new Brep(_profile.Concat(_profile.Select(p => p + top)));
         }
 
         public override BoundingBox GetBoundingBox(bool accurate) => ToBrep().GetBoundingBox(accurate);
@@ -238,13 +234,11 @@ namespace Rhino.Geometry
     {
         readonly List<Point3d> _vertices;
 
-        internal Brep(IEnumerable<Point3d> vertices, bool isSolid)
+        internal Brep(IEnumerable<Point3d> vertices)
         {
             _vertices = vertices.ToList();
-            IsSolid = isSolid;
         }
 
-        public bool IsSolid { get; }
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(_vertices);
     }
 }

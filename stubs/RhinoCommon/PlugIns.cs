@@ -48,7 +48,6 @@ namespace Rhino.UI
     {
         internal class Registration
         {
-            public Rhino.PlugIns.PlugIn Owner;
             public Type PanelType;
             public string Caption;
             public Icon Icon;
@@ -63,7 +62,7 @@ namespace Rhino.UI
 
         public static void RegisterPanel(Rhino.PlugIns.PlugIn plugIn, Type panelType, string caption, Icon icon)
         {
-            Registered.Add(new Registration { Owner = plugIn, PanelType = panelType, Caption = caption, Icon = icon });
+            Registered.Add(new Registration { PanelType = panelType, Caption = caption, Icon = icon });
         }
 
         internal static Registration Find(Guid panelId) => Registered.FirstOrDefault(r => r.PanelType.GUID == panelId);

@@ -123,9 +123,7 @@ namespace Rhino.Display
     public class RhinoView
     {
         public RhinoViewport ActiveViewport { get; } = new RhinoViewport();
-        internal int RedrawCount { get; private set; }
-
-        public void Redraw() => RedrawCount++;
+        public void Redraw() { }
     }
 
     public class RhinoViewport
