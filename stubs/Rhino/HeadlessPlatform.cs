@@ -53,12 +53,7 @@ namespace RhinoHost
                 return null;
             }
             if (name.StartsWith("get_") && args.Length == 0)
-            {
-                lock (_values)
-                    if (_values.TryGetValue(name.Substring(4), out var value))
-                        return value;
-                return DefaultFor(name.Substring(4), method.ReturnType);
-            }
+                return Get(name.Substring(4)) ?? DefaultFor(name.Substring(4), method.ReturnType);
             if (name.StartsWith("add_") || name.StartsWith("remove_") || name == "HandleEvent" || name == "Initialize")
                 return null;
             lock (_values) _values[name] = args;

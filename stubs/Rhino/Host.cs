@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
@@ -40,7 +39,6 @@ namespace RhinoHost
             });
         }
 
-        public PlugIn PlugIn { get; private set; }
         public LoadReturnCode LoadResult { get; private set; }
 
         /// <summary>The open panel, docked in the window; null until a command opens it.</summary>
@@ -61,9 +59,9 @@ namespace RhinoHost
         void LoadPlugIn(Assembly assembly)
         {
             var types = assembly.GetTypes().Where(t => !t.IsAbstract).ToList();
-            PlugIn = (PlugIn)Activator.CreateInstance(types.First(t => typeof(PlugIn).IsAssignableFrom(t)));
+            var plugIn = (PlugIn)Activator.CreateInstance(types.First(t => typeof(PlugIn).IsAssignableFrom(t)));
             string error = null;
-            LoadResult = PlugIn.Load(ref error);
+            LoadResult = plugIn.Load(ref error);
             if (LoadResult != LoadReturnCode.Success)
             {
                 Console.WriteLine($"Unable to load {assembly.GetName().Name}: {error}");
@@ -248,17 +246,14 @@ namespace RhinoHost
                 case "AsyncInvoke" when args.Length == 1 && args[0] is Action action:
                     _ui.Post(_ => action(), null);
                     return null;
-                case "get_IsUIThread":
-                    return _ui.IsCurrent;
                 case "ShowDialog" when handler is MessageBox.IHandler box:
                     Console.WriteLine($"[{box.Type}] {box.Caption}: {box.Text}");
                     return DialogResult.Ok;
                 case "ShowModal" when handler is Dialog.IHandler dialog:
-                    var webView = new List<Control>();
-                    Collect(dialog.Widget is Dialog d ? d.Content : null, webView);
-                    Console.WriteLine($"Dialog: {((Window.IHandler)dialog).Title}");
-                    foreach (var view in webView.OfType<WebView>())
-                        Console.WriteLine(((object[])((HeadlessHandler)view.Handler).Get("LoadHtml"))?[0]);
+                    var controls = new List<Control>();
+                    Collect((dialog.Widget as Dialog)?.Content, controls);
+                    var html = controls.OfType<WebView>().Select(v => ((object[])((HeadlessHandler)v.Handler).Get("LoadHtml"))?[0]);
+                    Console.WriteLine($"Dialog: {((Window.IHandler)dialog).Title}\n{string.Join("\n", html)}");
                     return null;
             }
             return null;
