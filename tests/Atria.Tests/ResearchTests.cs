@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Atria.UI;
 using Eto.Forms;
 using Xunit;
@@ -84,6 +87,19 @@ namespace Atria.Tests
             var dialog = Plugin.PrintedAfter(() => Plugin.Run("click Open Full Response"), "</html>");
             Assert.Contains("Dialog: Atria Response", dialog);
             Assert.Contains("x END", dialog);
+        }
+
+        [Fact]
+        public async Task TheChatSendsTheSystemPromptAndTheLastTenMessages()
+        {
+            Plugin.OpenPanel();
+            var counts = new List<string>();
+            for (int i = 0; i < 6; i++)
+            {
+                var reply = await (Task<string>)Plugin.Call(Plugin.Panel, "MakeApiCall", "Question " + i, null);
+                counts.Add(Regex.Match(reply, @"\*\*Messages received:\*\* (\d+)").Groups[1].Value);
+            }
+            Assert.Equal(new[] { "2", "4", "6", "8", "10", "11" }, counts);
         }
 
         [Fact]
