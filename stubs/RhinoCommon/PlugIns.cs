@@ -77,9 +77,10 @@ namespace Rhino.UI
         /// </summary>
         public static Guid OpenPanel(Guid dockBarId, Guid panelId, bool makeSelectedPanel)
         {
-            if (!DockBars.Contains(dockBarId) || Find(panelId) == null)
+            var registration = Find(panelId);
+            if (!DockBarIdInUse(dockBarId) || registration == null)
                 return Guid.Empty;
-            Show(Find(panelId), dockBarId);
+            Show(registration, dockBarId);
             return dockBarId;
         }
 
