@@ -73,7 +73,7 @@ namespace Atria.Tests
             Assert.Empty(streets);
             Assert.Empty(highways);
 
-            (_, streets, highways) = await service.FetchOSMDataAsync(29.9526645, -90.0749209, 91, true, true);
+            (_, streets, highways) = await Plugin.UnderCommaCulture(() => service.FetchOSMDataAsync(29.9526645, -90.0749209, 91, true, true));
             Assert.Equal(new[] { "residential", "service" }, streets.Select(s => s.Type).OrderBy(t => t));
             Assert.Equal("Poydras St", highways.Single().Name);
             foreach (var building in buildings)

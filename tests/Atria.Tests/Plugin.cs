@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -113,6 +114,21 @@ namespace Atria.Tests
 
         public static object Call(object target, string method, params object[] args) =>
             target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
+
+        /// <summary>Runs the call under a culture that writes "," as the decimal separator.</summary>
+        public static T UnderCommaCulture<T>(Func<T> call)
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                return call();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
 
         /// <summary>The document's objects by layer name.</summary>
         public static ILookup<string, RhinoObject> ObjectsByLayer()

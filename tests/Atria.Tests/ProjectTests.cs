@@ -1,3 +1,5 @@
+using System.Threading.Tasks;
+using Atria.Services;
 using Xunit;
 
 namespace Atria.Tests
@@ -33,6 +35,15 @@ namespace Atria.Tests
             Assert.Contains("Label: Project Details", shown);
             Assert.Contains("Label: Site Options", shown);
             Assert.Contains("Button: Draw Footprints\n", shown.Replace("\r", ""));
+        }
+
+        [Fact]
+        public async Task UnderACommaCultureTheLookupSendsItsPointAndTheAreaReadsAsTheServiceWritesIt()
+        {
+            Plugin.OpenPanel();
+            var info = await Plugin.UnderCommaCulture(() => new GeocodingService().GetParcelZoningInfoAsync(-90.0749209, 29.9526645, 100));
+            Assert.Contains(info.Parcels, p => p.PARID == "1-01-01300");
+            Assert.Equal("1.234,50 sq ft", Plugin.UnderCommaCulture(() => Plugin.Call(Plugin.Panel, "FormatSquareFeet", "1234.5")));
         }
 
         [Fact]

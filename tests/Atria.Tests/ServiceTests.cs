@@ -47,7 +47,7 @@ namespace Atria.Tests
         public async Task TheCityWmsGivesAClosedLonLatCurvePerParcelInTheBox()
         {
             var service = new ParcelService();
-            var curves = await service.FetchParcelsAsync("29.95,-90.08,29.96,-90.07");
+            var curves = await Plugin.UnderCommaCulture(() => service.FetchParcelsAsync("29.95,-90.08,29.96,-90.07"));
             Assert.Equal(3, curves.Count);
             Assert.All(curves, curve =>
             {

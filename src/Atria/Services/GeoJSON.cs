@@ -36,7 +36,7 @@ namespace Atria.Services
                 {
                     // Candidates scoring below 100 are dropped, so the result can be empty even
                     // when the service found matches.
-                    if (candidate["score"].Value<int>() == 100)
+                    if (candidate["score"].Value<double>() == 100)
                     {
                         var location = new Coordinates
                         {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -36,7 +37,7 @@ namespace Atria.Services
                 {
                     // Only exact 100-score matches are kept, so a slightly misspelled address
                     // returns an empty list rather than a near match.
-                    if (candidate["score"].Value<int>() == 100)
+                    if (candidate["score"].Value<double>() == 100)
                     {
                         var location = new Coordinates
                         {
@@ -76,7 +77,7 @@ namespace Atria.Services
             // The fixed mapExtent and imageDisplay only describe a nominal map view the identify
             // call requires; with tolerance=0 the search area comes from distance and units.
             var query = $"f=json&tolerance=0&returnGeometry=true&returnFieldName=false&returnUnformattedValues=false" +
-                        $"&imageDisplay=1549,579,96&geometry={{\"x\":{lon},\"y\":{lat}}}&geometryType=esriGeometryPoint" +
+                        $"&imageDisplay=1549,579,96&geometry={{\"x\":{lon.ToString(CultureInfo.InvariantCulture)},\"y\":{lat.ToString(CultureInfo.InvariantCulture)}}}&geometryType=esriGeometryPoint" +
                         $"&sr=4326&mapExtent={{\"xmin\":-90.1,\"ymin\":29.9,\"xmax\":-90.05,\"ymax\":30.0,\"spatialReference\":{{\"wkid\":4326}}}}" +
                         $"&layers=all:15,8&distance={radiusFeet}&units=esriSRUnit_Foot";
 

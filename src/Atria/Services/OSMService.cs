@@ -27,14 +27,15 @@ namespace Atria.Services
         public async Task<(List<BuildingData> Buildings, List<StreetData> Streets, List<StreetData> Highways)> FetchOSMDataAsync(double lat, double lon, int radius, bool? includeStreets, bool? includeHighways)
         {
             var overpassUrl = Environment.GetEnvironmentVariable("ATRIA_OVERPASS_URL") ?? "http://overpass-api.de/api/interpreter";
+            var around = FormattableString.Invariant($"{radius},{lat},{lon}");
             // Street and highway ways are optional; each filter is added only when its flag is
             // true, so a null flag counts as false. The two regexes split roads by the same five
             // types IsHighway tests.
             var query = $@"[out:json];
                 (
-                  way(around:{radius},{lat},{lon})[""building""];
-                  {(includeStreets == true ? $@"way(around:{radius},{lat},{lon})[""highway""][""highway""!~""motorway|trunk|primary|secondary|tertiary""];" : "")}
-                  {(includeHighways == true ? $@"way(around:{radius},{lat},{lon})[""highway""][""highway""~""motorway|trunk|primary|secondary|tertiary""];" : "")}
+                  way(around:{around})[""building""];
+                  {(includeStreets == true ? $@"way(around:{around})[""highway""][""highway""!~""^(motorway|trunk|primary|secondary|tertiary)$""];" : "")}
+                  {(includeHighways == true ? $@"way(around:{around})[""highway""][""highway""~""^(motorway|trunk|primary|secondary|tertiary)$""];" : "")}
                 );
                 (._;>;);
                 out geom;";

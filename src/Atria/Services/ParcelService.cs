@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -72,10 +73,11 @@ namespace Atria.Services
         private List<Point3d> ParseCoordinates(string coordinates)
         {
             List<Point3d> points = new List<Point3d>();
-            string[] coords = coordinates.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] coords = coordinates.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i + 1 < coords.Length; i += 2)
             {
-                if (double.TryParse(coords[i], out double x) && double.TryParse(coords[i + 1], out double y))
+                if (double.TryParse(coords[i], NumberStyles.Float, CultureInfo.InvariantCulture, out double x)
+                    && double.TryParse(coords[i + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out double y))
                 {
                     // Pairs arrive latitude first, so they are swapped to put longitude on X and
                     // latitude on Y; results stay in degrees, not feet.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Net.Http;
@@ -1761,10 +1762,10 @@ private async Task HandleCodeReviewSubmit()
 
         private string FormatSquareFeet(string areaStr)
         {
-            // Parsing uses the current culture. Under a culture with "," as the group separator
-            // and "." as the decimal separator, "1234.5" shows as "1,234.50 sq ft". Anything
-            // unparsable, including null, shows "Not available".
-            if (double.TryParse(areaStr, out var area))
+            // The service writes "." as the decimal separator and "," between thousands; the
+            // area then shows in the current culture, "1234.5" as "1,234.50 sq ft" in English.
+            // Anything unparsable, including null, shows "Not available".
+            if (double.TryParse(areaStr, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var area))
             {
                 return $"{area:N2} sq ft";
             }
