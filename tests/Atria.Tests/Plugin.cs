@@ -130,6 +130,29 @@ namespace Atria.Tests
             }
         }
 
+        /// <summary>The URL the system's opener (xdg-open) is given while the action runs.</summary>
+        public static string Opened(Action act)
+        {
+            var bin = Path.Combine(ConfigHome, "bin");
+            var opened = Path.Combine(bin, "opened");
+            Directory.CreateDirectory(bin);
+            File.Delete(opened);
+            File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > '{opened}'\n");
+            System.Diagnostics.Process.Start("chmod", $"+x '{bin}/xdg-open'").WaitForExit();
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            try
+            {
+                act();
+                Eventually(() => File.Exists(opened) && File.ReadAllText(opened).Length > 0, "the opener to run");
+                return File.ReadAllText(opened).Trim();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+        }
+
         /// <summary>The document's objects by layer name.</summary>
         public static ILookup<string, RhinoObject> ObjectsByLayer()
         {

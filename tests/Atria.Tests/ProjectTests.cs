@@ -1,5 +1,8 @@
+using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Atria.Services;
+using Eto.Forms;
 using Xunit;
 
 namespace Atria.Tests
@@ -18,6 +21,18 @@ namespace Atria.Tests
 
             Plugin.Run("type 13");
             Assert.DoesNotContain("ListBox item", Plugin.Show());
+        }
+
+        [Fact]
+        public void TheSuggestionListKeepsOneKeyHandlerAsItRefreshes()
+        {
+            Plugin.OpenPanel();
+            Plugin.Run("type " + Plugin.Address);
+            Plugin.Eventually(() => Plugin.Show().Contains("ListBox item 0: " + Plugin.Address), "the suggestion");
+            Plugin.Run("type " + Plugin.AddressWithoutParcel);
+            Plugin.Eventually(() => Plugin.Show().Contains("ListBox item 0: " + Plugin.AddressWithoutParcel), "the second suggestion");
+            var list = Plugin.Host.VisibleControls().OfType<ListBox>().Single();
+            Assert.Single(list.Properties.Get<EventHandler<KeyEventArgs>>(Control.KeyDownEvent).GetInvocationList());
         }
 
         [Fact]

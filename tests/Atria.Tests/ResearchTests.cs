@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -29,25 +28,9 @@ namespace Atria.Tests
         [Fact]
         public void TryPremiumOpensTheSignupPageWithTheSystemOpener()
         {
-            var bin = Path.Combine(Plugin.ConfigHome, "bin");
-            var opened = Path.Combine(bin, "opened");
-            Directory.CreateDirectory(bin);
-            File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > '{opened}'\n");
-            System.Diagnostics.Process.Start("chmod", $"+x '{bin}/xdg-open'").WaitForExit();
-            var path = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-            try
-            {
-                Plugin.OpenPanel();
-                Plugin.Run("click Research");
-                Plugin.Run("click Try Premium for Free");
-                Plugin.Eventually(() => File.Exists(opened) && File.ReadAllText(opened).Length > 0, "the opener to run");
-                Assert.Equal("https://premium-signup.example/signup", File.ReadAllText(opened).Trim());
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("PATH", path);
-            }
+            Plugin.OpenPanel();
+            Plugin.Run("click Research");
+            Assert.Equal("https://premium-signup.example/signup", Plugin.Opened(() => Plugin.Run("click Try Premium for Free")));
         }
 
         static void OpenResearchBehindTheLicence(bool pickAddress = true)
@@ -126,6 +109,20 @@ namespace Atria.Tests
             Assert.Contains("Dialog: Atria Response", printed);
             Assert.Contains("<h2>Atria&#39;s answer</h2>", printed);
             Assert.Contains("<strong>Your question:</strong> Setbacks? Present your answer as a report for a stakeholder.", printed);
+        }
+
+        [Fact]
+        public void ALinkTheReportPageNavigatesToOpensWithTheSystemOpener()
+        {
+            var opened = Plugin.Opened(() => Plugin.Host.Invoke(() =>
+            {
+                var dialog = new AtriaSidebarPanel.ResponseDialog("[site](https://example.org/a?b=1)");
+                var webView = (WebView)((TableLayout)dialog.Content).Rows[0].Cells[0].Control;
+                var link = new WebViewLoadingEventArgs(new Uri("openlink:" + Uri.EscapeDataString("https://example.org/a?b=1")), true);
+                Plugin.Call(webView, "OnDocumentLoading", link);
+                Assert.True(link.Cancel);
+            }));
+            Assert.Equal("https://example.org/a?b=1", opened);
         }
 
         [Fact]

@@ -48,6 +48,7 @@ namespace Atria.UI
         private readonly GeocodingService _geocodingService;
         private List<AddressCandidate> _addressCandidates;
         private ListBox _addressSuggestionsListBox;
+        private EventHandler<KeyEventArgs>? _addressSuggestionsKeyDown;
         private Label _addressResultLabel;
         private OSMService _osmService;
         private Control _siteOptionsSection;
@@ -425,9 +426,8 @@ private string _selectedProjectType;
                     await DrawOSMData();
                 }
 
-                // The redraw and zoom run only if neither draw step threw. Both draw methods catch
-                // their own errors, so the success text appears even when they only logged
-                // failures.
+                // The redraw and zoom run only if neither draw step threw. Both draw methods log
+                // their own errors and then throw them on, so a failed step shows the error.
                 _doc.Views.Redraw();
                 ZoomToExtents();
                 _taskStatusLabel.Text = "Successfully drew features. Check Rhino command line for details.";
@@ -444,7 +444,7 @@ private string _selectedProjectType;
             }
         }
 
-        private void OpenUrlSafely(string url)
+        private static void OpenUrlSafely(string url)
         {
             try
             {
@@ -579,6 +579,7 @@ private string _selectedProjectType;
     catch (Exception ex)
     {
         RhinoApp.WriteLine($"Error drawing parcels: {ex.Message}");
+        throw;
     }
 }
 
@@ -655,6 +656,7 @@ private string _selectedProjectType;
             catch (Exception ex)
             {
                 RhinoApp.WriteLine($"Error in DrawOSMData: {ex.Message}");
+                throw;
             }
         }
 
@@ -938,7 +940,8 @@ private string _selectedProjectType;
                 }
 
                 _addressSuggestionsListBox.Visible = true;
-                _addressSuggestionsListBox.KeyDown += (sender, e) =>
+                _addressSuggestionsListBox.KeyDown -= _addressSuggestionsKeyDown;
+                _addressSuggestionsListBox.KeyDown += _addressSuggestionsKeyDown = (sender, e) =>
                 {
                     if (e.Key == Keys.Down)
                     {
@@ -1832,8 +1835,8 @@ private async Task HandleCodeReviewSubmit()
                     // There are eight spokes, spaced 45 degrees apart, starting from the current
                     // angle.
                     var angle = (_angle + i * 45) * Math.PI / 180.0;
-                    var color = new Color(255, 255, 255, 255 - (i * 0.1f)); // Fading white
-                    var pen = new Pen(color, 2);
+                    var color = new Color(1f, 1f, 1f, 1f - (i * 0.1f)); // Fading white
+                    using var pen = new Pen(color, 2);
                     var p = new PointF(
                         (float)(center.X + radius * Math.Cos(angle)),
                         (float)(center.Y + radius * Math.Sin(angle))
@@ -1855,6 +1858,15 @@ private async Task HandleCodeReviewSubmit()
                 string htmlVersion = ConvertSimpleMarkdownToHtml(markdownResponse);
 
                 webView = new WebView();
+                // The link script navigates to openlink:<encoded URL>; that URL opens in the browser.
+                webView.DocumentLoading += (sender, e) =>
+                {
+                    if (e.Uri?.Scheme == "openlink")
+                    {
+                        e.Cancel = true;
+                        OpenUrlSafely(Uri.UnescapeDataString(e.Uri.OriginalString.Substring("openlink:".Length)));
+                    }
+                };
                 webView.LoadHtml(htmlVersion);
 
                 var closeButton = new Button { Text = "Close" };
@@ -1890,7 +1902,7 @@ private void WebView_DocumentLoaded(object sender, WebViewLoadedEventArgs e)
                         while (target) {
                             if (target.tagName === 'A') {
                                 e.preventDefault();
-                                window.external.notify('openlink:' + encodeURIComponent(target.href));
+                                window.location.href = 'openlink:' + encodeURIComponent(target.href);
                                 return;
                             }
                             target = target.parentElement;
