@@ -3,6 +3,7 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.Geometry;
 using Rhino.UI;
+using Atria.UI;
 
 namespace Atria
 {
@@ -24,7 +25,7 @@ namespace Atria
         /// </summary>
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
-            Guid panelId = new Guid("A8A31483-E75E-4ACA-8BEB-78A15CCF1B70");
+            Guid panelId = typeof(AtriaSidebarPanel).GUID;
 
             // panelId is a constant, so this branch does not run unless that value is changed to
             // empty.
@@ -42,22 +43,22 @@ namespace Atria
                     return Result.Success;
                 }
 
-                Guid dockedPanelId = Guid.Empty;
+                Guid rightDockBarId = Guid.Empty;
                 // Ids are checked in array order and the first one in use wins.
                 foreach (Guid availableDockBarId in PossibleRightDockBarIds)
                 {
                     if (Panels.DockBarIdInUse(availableDockBarId))
                     {
-                        dockedPanelId = availableDockBarId;
+                        rightDockBarId = availableDockBarId;
                         break;
                     }
                 }
 
-                if (dockedPanelId != Guid.Empty)
+                if (rightDockBarId != Guid.Empty)
                 {
                     // An empty Guid result means docking into that bar did not happen, so the
                     // panel is opened where the application chooses.
-                    Guid result = Panels.OpenPanel(dockedPanelId, panelId, true);
+                    Guid result = Panels.OpenPanel(rightDockBarId, panelId, true);
                     if (result != Guid.Empty)
                     {
                         RhinoApp.WriteLine("Atria panel opened in the right dockbar.");
