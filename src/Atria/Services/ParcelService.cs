@@ -33,8 +33,7 @@ namespace Atria.Services
         {
             var url = $"{WMS_URL}?SERVICE=WMS&VERSION=1.3.0&REQUEST=GetMap&LAYERS=0&STYLES=&CRS=EPSG:4326&BBOX={bbox}&WIDTH=1024&HEIGHT=1024&FORMAT=application/vnd.ogc.gml";
             var response = await _httpClient.GetStringAsync(url);
-            var parcels = ParseGMLResponse(response);
-            return parcels;
+            return ParseGMLResponse(response);
         }
 
         private List<Curve> ParseGMLResponse(string gmlContent)

@@ -705,7 +705,7 @@ private string _selectedProjectType;
                     var footprint = new ObjectAttributes
                     {
                         ColorSource = ObjectColorSource.ColorFromLayer,
-                        Name = $"Building_2D",
+                        Name = "Building_2D",
                         LayerIndex = layer2D.Index
                     };
                     Guid footprintId = _doc.Objects.AddCurve(curve, footprint);
@@ -1988,9 +1988,7 @@ private void WebView_DocumentLoaded(object sender, WebViewLoadedEventArgs e)
                     return "<pre class='ascii-art'>" + asciiArt + "</pre>";
                 }, System.Text.RegularExpressions.RegexOptions.Singleline);
 
-                string htmlBody = markdown;
-
-                string html = @"
+                return @"
 <!DOCTYPE html>
 <html>
 <head>
@@ -2058,11 +2056,9 @@ private void WebView_DocumentLoaded(object sender, WebViewLoadedEventArgs e)
     </script>
 </head>
 <body>
-    " + htmlBody + @"
+    " + markdown + @"
 </body>
 </html>";
-
-                return html;
             }
         }
     }
